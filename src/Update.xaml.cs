@@ -36,7 +36,7 @@ namespace Update
             InitializeComponent();
             this.Hide();
             // 获取更新XML数据
-            checkUpdate();
+            string result = checkUpdate();
             if (isUpdate)
             {
                 this.Show();
@@ -50,7 +50,10 @@ namespace Update
             }
             else
             {
-                msg.Text = "没有需要更新的数据！";
+                if (result == "")
+                {
+                    msg.Text = "没有需要更新的数据！";
+                }
                 if (Type == "Close")
                 {
                     System.Windows.Application.Current.Shutdown();
