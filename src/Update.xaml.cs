@@ -44,6 +44,7 @@ namespace Update
                 foreach (Process p in pro)
                 {
                     p.Kill();
+                    p.WaitForExit();
                 }
                 //开始更新
                 Download();
@@ -151,6 +152,12 @@ namespace Update
         /// <param name="e">事件参数</param>
         private void client_DownloadFileCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
+            ((WebClient)sender).Dispose();
+            if (e.Error != null)
+            {
+                msg.Text = "更新出现错误，请确认网络连接无误后重试！";
+                return;
+            }
             if (e.UserState != null)
             {
                 Download();
@@ -178,12 +185,13 @@ namespace Update
         {
             try
             {
-                WebClient wClient = new WebClient();
-                Stream stream = wClient.OpenRead(updateUrl);
                 XmlDocument docXml = new XmlDocument();
-
-                //设置XML数据源
-                docXml.Load(stream);
+                using (WebClient wClient = new WebClient())
+                using (Stream stream = wClient.OpenRead(updateUrl))
+                {
+                    //设置XML数据源
+                    docXml.Load(stream);
+                }
 
                 #region 版本检查
                 foreach (XmlNode item in docXml.SelectSingleNode("Update"))
