@@ -72,12 +72,12 @@ namespace Update
         /// </summary>
         public void Download()
         {
-            int prozhi = DownloadArr.Count;
+            int count = DownloadArr.Count;
             string url = "";
             string name = "";
             string fileName = "";
-            lblNum.Text = prozhi.ToString();
-            if (prozhi > 0)
+            lblNum.Text = count.ToString();
+            if (count > 0)
             {
                 name = DownloadArr[0].name;
                 url = download + name;
@@ -125,8 +125,8 @@ namespace Update
             int s;
             do
             {
-                TimeSpan spand = DateTime.Now - now;
-                s = spand.Seconds;
+                TimeSpan span = DateTime.Now - now;
+                s = span.Seconds;
                 DoEvent();
             } while (s < delayTime);
             return true;
@@ -207,7 +207,7 @@ namespace Update
                         //vMin为空时跳过
                         if (!string.IsNullOrEmpty(vMin.InnerText))
                         {
-                            string verson = vMin.InnerText.ToLower();
+                            string version = vMin.InnerText.ToLower();
                             string filename = item.Attributes["Name"].Value.ToLower();
                             if (!IsWithinBaseFolder(filename))
                             {
@@ -216,8 +216,8 @@ namespace Update
                             if (File.Exists(filename))
                             {
                                 //获取目录下文件程序集版本
-                                string assen = AssemblyName.GetAssemblyName(filename).Version.ToString();
-                                if (CompareVersion(verson, assen))
+                                string assemblyVersion = AssemblyName.GetAssemblyName(filename).Version.ToString();
+                                if (CompareVersion(version, assemblyVersion))
                                 {
                                     DownloadArr.Add(new DownloadData
                                     {
